@@ -101,7 +101,8 @@ namespace SetupEnv.Tests
                         context.Response.Close();
                     });
                     Assert.Equal(expected, _native.CanAccessToCommonMergedList());
-                    await served;
+                    // The list URL must really have been requested; a missing request fails instead of hanging.
+                    Assert.Same(served, await Task.WhenAny(served, Task.Delay(TimeSpan.FromSeconds(10))));
                 }
             }
         }
