@@ -172,14 +172,15 @@ namespace SetupEnv
         {
             try
             {
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 // Sets the protocol for the whole process, not just this request.
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 var resTask = httpClient.GetAsync(_commonMergedList);
                 resTask.Wait();
                 // Blocks the calling UI thread until the response arrives. Any non-2xx status,
                 // DNS, TLS or timeout failure yields false.
-                return resTask.Result.IsSuccessStatusCode;
+                using HttpResponseMessage response = resTask.Result;
+                return response.IsSuccessStatusCode;
             }
             catch
             {
