@@ -210,12 +210,12 @@ namespace SetupEnv
         /// </summary>
         public bool IsIEModeConfigured()
         {
-            var ieIntegrationLevelMachine = Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\Policies\Microsoft\Edge", "InternetExplorerIntegrationLevel", null);
-            var ieIntegrationLevelUser = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\Edge", "InternetExplorerIntegrationLevel", null);
-            var ieIntegrationSiteListMachine = Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\Policies\Microsoft\Edge", "InternetExplorerIntegrationSiteList", null);
-            var ieIntegrationSiteListUser = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\Edge", "InternetExplorerIntegrationSiteList", null);
-            var ieIntegrationCloudSiteListMachine = Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\Policies\Microsoft\Edge", "InternetExplorerIntegrationCloudSiteList", null);
-            var ieIntegrationCloudSiteListUser = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\Edge", "InternetExplorerIntegrationCloudSiteList", null);
+            var ieIntegrationLevelUser = Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\Policies\Microsoft\Edge", "InternetExplorerIntegrationLevel", null);
+            var ieIntegrationLevelMachine = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\Edge", "InternetExplorerIntegrationLevel", null);
+            var ieIntegrationSiteListUser = Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\Policies\Microsoft\Edge", "InternetExplorerIntegrationSiteList", null);
+            var ieIntegrationSiteListMachine = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\Edge", "InternetExplorerIntegrationSiteList", null);
+            var ieIntegrationCloudSiteListUser = Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\Policies\Microsoft\Edge", "InternetExplorerIntegrationCloudSiteList", null);
+            var ieIntegrationCloudSiteListMachine = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\Edge", "InternetExplorerIntegrationCloudSiteList", null);
 
             return ieIntegrationLevelMachine != null || ieIntegrationLevelUser != null || ieIntegrationSiteListMachine != null || ieIntegrationSiteListUser != null || ieIntegrationCloudSiteListMachine != null || ieIntegrationCloudSiteListUser != null;
         }
