@@ -149,15 +149,15 @@ namespace SetupEnv
         public bool LaunchElevatedProcess()
         {
             Assembly assembly = Assembly.GetAssembly(typeof(App))!;
-            using (Process cmd = new Process())
+            using (Process process = new Process())
             {
-                cmd.StartInfo.FileName = assembly.Location;
-                cmd.StartInfo.Verb = "runas";
+                process.StartInfo.FileName = assembly.Location;
+                process.StartInfo.Verb = "runas";
                 // The "runas" verb is only honoured through the shell, so this must stay true.
-                cmd.StartInfo.UseShellExecute = true;
+                process.StartInfo.UseShellExecute = true;
                 try
                 {
-                    cmd.Start();
+                    process.Start();
                     return true;
                 }
                 // UAC で「いいえ」を選択された場合

@@ -61,11 +61,11 @@ namespace SetupEnv
                 return Binding.DoNothing;
             }
 
-            var p = new Paragraph();
-            p.Inlines.Add(new Run(vm.Message));
-            p.Inlines.Add(new LineBreak());
+            var paragraph = new Paragraph();
+            paragraph.Inlines.Add(new Run(vm.Message));
+            paragraph.Inlines.Add(new LineBreak());
             // BlockLineHeight forces every line to exactly 40 units, regardless of font.
-            var document = new FlowDocument(p)
+            var document = new FlowDocument(paragraph)
             {
                 LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
                 LineHeight = 40,
