@@ -143,7 +143,7 @@ namespace SetupEnv
                         if (condition.CanAccessToCommonMergedList)
                         {
                             // 管理者権限でプロセスが動いている
-                            if (condition.IsElevated != null && condition.IsElevated.Value == true)
+                            if (condition.IsElevated == true)
                             {
                                 // IE モードを構成する
                                 _nativeWrapper.ConfigureIEMode();
@@ -154,10 +154,8 @@ namespace SetupEnv
                             else
                             {
                                 // 管理者権限で再起動を試みる
-                                var results = _nativeWrapper.LaunchElevatedProcess();
-
                                 //      昇格プロセスを起動不可
-                                if (results == false)
+                                if (!_nativeWrapper.LaunchElevatedProcess())
                                 {
                                     vm.Result = "8";
                                     vm.Message = _message8;
